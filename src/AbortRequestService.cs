@@ -113,13 +113,14 @@ namespace MideVio.Neo.AbortRequestProcessor
         /// </summary>
         private void InitializeComponent()
         {
-            this.serviceAbortController = new System.ServiceProcess.ServiceController();
+            // The name goes through the constructor: Mono's ServiceName setter closes the
+            // controller, which is not implemented on Linux and throws.
+            this.serviceAbortController = new System.ServiceProcess.ServiceController("NeoAbortRequestProcessor");
             this.timer = new System.Timers.Timer();
             ((System.ComponentModel.ISupportInitialize)(this.timer)).BeginInit();
             // 
             // serviceAbortController
             // 
-            this.serviceAbortController.ServiceName = "NeoAbortRequestProcessor";
             // 
             // timer
             // 
