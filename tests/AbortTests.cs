@@ -92,6 +92,41 @@ namespace MideVio.Neo.AbortRequestProcessor.Tests
             catch (MessageQueueException) { return false; }
         }
 
+        /// <summary>
+        /// Runs the service in an application domain of its own, whose App.config lacks the setting.
+        /// </summary>
+        private static void RunWithout(string key, Action<TestService> run)
+        {
+            XDocument config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            config.Descendants("add").Single(setting => (string)setting.Attribute("key") == key).Remove();
+            string file = Path.GetTempFileName();
+            config.Save(file);
+            AppDomainSetup setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = file };
+            AppDomain domain = AppDomain.CreateDomain(key, null, setup);
+            try { run((TestService)domain.CreateInstanceAndUnwrap(typeof(TestService).Assembly.FullName, typeof(TestService).FullName)); }
+            finally { AppDomain.Unload(domain); }
+        }
+
+        [Fact]
+        public void Missing_timer_interval_falls_back_to_the_default_with_a_warning_in_the_event_log()
+        {
+            string eventLogFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + eventLogFolder);
+
+            RunWithout("AbortProcessorTimerInterval", service => { service.Start(); service.StopPolling(); });
+
+            Assert.Contains(new EventLog("Application").Entries.Cast<EventLogEntry>(),
+                entry => entry.Message.StartsWith(StringResources.NeoProcessors_Service_InvalidConfigDataTimerInterval("AbortProcessorTimerInterval", "15000")));
+        }
+
+        [Fact]
+        public void Missing_queue_path_takes_the_stop_branch()
+        {
+            // The branch stops the service through its ServiceController, which throws when the
+            // service is not installed (Windows) or not implemented (Mono).
+            RunWithout("AbortQueuePath", service => Assert.ThrowsAny<Exception>(() => service.Start()));
+        }
+
         [Fact]
         public void Service_answers_an_abort_message_until_it_is_stopped()
         {
