@@ -6,7 +6,6 @@ using System.Linq;
 using System.Messaging;
 using System.Threading;
 using System.Xml.Linq;
-using MideVio.Neo.AbortRequestProcessor;
 using MideVio.Neo.QueueMessage;
 using MideVio.Neo.SharedLibrary;
 using Xunit;
@@ -29,6 +28,9 @@ namespace MideVio.Neo.AbortRequestProcessor.Tests
     /// </summary>
     public class AbortTests
     {
+        /// <summary>
+        /// Each test starts from empty queues.
+        /// </summary>
         public AbortTests()
         {
             foreach (string key in new[] { "AbortQueuePath", "ResponseQueuePath", "RequestQueuePath", "ProcessQueuePath" })
