@@ -34,8 +34,11 @@ namespace MideVio.Neo.AbortRequestProcessor.Tests
         public AbortTests()
         {
             foreach (string key in new[] { "AbortQueuePath", "ResponseQueuePath", "RequestQueuePath", "ProcessQueuePath" })
-                try { while (true) Queue(key).Receive(TimeSpan.Zero); }
-                catch (MessageQueueException) { }
+            {
+                // Sending declares the queue on RabbitMQ, which purging needs.
+                Queue(key).Send("declare");
+                Queue(key).Purge();
+            }
         }
 
         private static MessageQueue Queue(string key)
