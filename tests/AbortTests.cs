@@ -36,8 +36,9 @@ namespace MideVio.Neo.AbortRequestProcessor.Tests
             foreach (string key in new[] { "AbortQueuePath", "ResponseQueuePath", "RequestQueuePath", "ProcessQueuePath" })
             {
                 // Sending declares the queue on RabbitMQ, which purging needs.
-                Queue(key).Send("declare");
-                Queue(key).Purge();
+                MessageQueue queue = Queue(key);
+                queue.Send("declare");
+                queue.Purge();
             }
         }
 
