@@ -67,7 +67,7 @@ namespace MideVio.Neo.AbortRequestProcessor
             // A target in the process queue is left alone and reported as not aborted. Otherwise
             // the reply is an Error with the not-found text. The abort message's CorrelationId
             // must hold the target request's message Id.
-            MessageQueue requestMsgQueue, abortMsgQueue;
+            MessageQueue requestMsgQueue = null, abortMsgQueue = null;
             Message requestMsg = null, processMsg = null;
             QueueMessage.NeoResponseMessage responseMsg = null;
 
@@ -112,6 +112,7 @@ namespace MideVio.Neo.AbortRequestProcessor
             }
             finally
             {
+                if (requestMsgQueue != null) requestMsgQueue.Close();
                 requestMsgQueue = null;
                 requestMsg = null;
             }
@@ -151,6 +152,7 @@ namespace MideVio.Neo.AbortRequestProcessor
                 }
                 finally
                 {
+                    if (abortMsgQueue != null) abortMsgQueue.Close();
                     abortMsgQueue = null;
                     processMsg = null;
                 }

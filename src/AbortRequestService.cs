@@ -194,12 +194,11 @@ namespace MideVio.Neo.AbortRequestProcessor
                 string errLogMsg = SharedLibrary.StringResources.NeoInfoRequestProcessor_ProcessController_MissingQueuePathConfigData + " "
                     + SharedLibrary.StringResources.NeoProcessors_Service_WillBeStopped(this.ServiceName) + " " + ex.Message;
 
-                //Servisi durdur
-                serviceAbortController.Stop();
-                serviceAbortController.WaitForStatus(ServiceControllerStatus.Stopped);
-
                 //Log'a hatayı yaz
                 WriteLogMessage(errLogMsg, string.Empty, string.Empty, Microsoft.Practices.EnterpriseLibrary.Logging.Severity.Error, true);
+
+                //Servisi durdur. Not waited for: the service manager stops no service before OnStart returns.
+                serviceAbortController.Stop();
             }
 
             timer.Enabled = hasQPaths;
@@ -256,12 +255,14 @@ namespace MideVio.Neo.AbortRequestProcessor
             catch (MessageQueueException MQException)
             {
                 working = false;
+                abortMsgQueue.Close();
                 if (MQException.MessageQueueErrorCode != MessageQueueErrorCode.IOTimeout)
                     WriteLogMessage(SharedLibrary.StringResources.NeoAbortRequestProcessor_AbortRequestProcessor_AbMsgReadError(abortQueuePath, MQException.ToString()), string.Empty, string.Empty, Microsoft.Practices.EnterpriseLibrary.Logging.Severity.Error, true);
             }
             catch (Exception ex)
             {
                 working = false;
+                abortMsgQueue.Close();
                 WriteLogMessage(SharedLibrary.StringResources.NeoAbortRequestProcessor_AbortRequestProcessor_AbMsgReadError(abortQueuePath, ex.ToString()), string.Empty, string.Empty, Microsoft.Practices.EnterpriseLibrary.Logging.Severity.Error, true);
             }
 
@@ -271,6 +272,7 @@ namespace MideVio.Neo.AbortRequestProcessor
                 WriteLogMessage(SharedLibrary.StringResources.NeoAbortRequestProcessor_AbortRequestProcessor_AbProcessStarting, 
                     abortRequest.Id, abortRequest.CorrelationId, Microsoft.Practices.EnterpriseLibrary.Logging.Severity.Information, false);
 
+                MessageQueue responseMessageQueue = null;
                 // One abort message per tick: with the default 15000 ms interval the queue drains
                 // at about four messages a minute.
                 try
@@ -283,7 +285,7 @@ namespace MideVio.Neo.AbortRequestProcessor
                     WriteLogMessage(SharedLibrary.StringResources.NeoAbortRequestProcessor_AbortRequestProcessor_AbProcessCompleted, 
                         abortRequest.Id, abortRequest.CorrelationId, Microsoft.Practices.EnterpriseLibrary.Logging.Severity.Information, false);
 
-                    MessageQueue responseMessageQueue = new MessageQueue(responseQueuePath);
+                    responseMessageQueue = new MessageQueue(responseQueuePath);
                     responseMessageQueue.MessageReadPropertyFilter.CorrelationId = true;
 
                     // The reply correlates to the abort message Id, the same value
@@ -309,6 +311,7 @@ namespace MideVio.Neo.AbortRequestProcessor
                 }
                 finally
                 {
+                    if (responseMessageQueue != null) responseMessageQueue.Close();
                     abortMsgQueue.Close();
                     working = false;
                 }

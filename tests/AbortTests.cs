@@ -126,11 +126,17 @@ namespace MideVio.Neo.AbortRequestProcessor.Tests
         }
 
         [Fact]
-        public void Missing_queue_path_takes_the_stop_branch()
+        public void Missing_queue_path_is_logged_and_takes_the_stop_branch()
         {
+            string eventLogFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + eventLogFolder);
+
             // The branch stops the service through its ServiceController, which throws when the
             // service is not installed (Windows) or not implemented (Mono).
             RunWithout("AbortQueuePath", service => Assert.ThrowsAny<Exception>(() => service.Start()));
+
+            Assert.Contains(new EventLog("Application").Entries.Cast<EventLogEntry>(),
+                entry => entry.Message.StartsWith(StringResources.NeoInfoRequestProcessor_ProcessController_MissingQueuePathConfigData));
         }
 
         [Fact]
