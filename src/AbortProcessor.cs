@@ -40,7 +40,7 @@ namespace MideVio.Neo.AbortRequestProcessor
         /// <summary>
         /// AbortProcessor nesnesi için gerekli kuyruk ve log path'lerini atar
         /// </summary>
-        public AbortProcessor(string LFilePath)
+        public AbortProcessor(string logFilePath)
         {
             //Paths
             abortQueuePath = MideVio.Neo.SharedLibrary.ProcessorConfigurationView.GetMsmqData("AbortQueuePath").Path;
@@ -49,7 +49,7 @@ namespace MideVio.Neo.AbortRequestProcessor
             responseQueuePath = MideVio.Neo.SharedLibrary.ProcessorConfigurationView.GetMsmqData("ResponseQueuePath").Path;
             requestQueuePath = MideVio.Neo.SharedLibrary.ProcessorConfigurationView.GetMsmqData("RequestQueuePath").Path;
             processQueuePath = MideVio.Neo.SharedLibrary.ProcessorConfigurationView.GetMsmqData("ProcessQueuePath").Path;
-            logFilePath = LFilePath;
+            this.logFilePath = logFilePath;
         }
 
         #endregion
@@ -67,7 +67,7 @@ namespace MideVio.Neo.AbortRequestProcessor
             // A target in the process queue is left alone and reported as not aborted. Otherwise
             // the reply is an Error with the not-found text. The abort message's CorrelationId
             // must hold the target request's message Id.
-            MessageQueue requestMsgQueue = null, abortMsgQueue = null;
+            MessageQueue requestMsgQueue = null, processMsgQueue = null;
             Message requestMsg = null, processMsg = null;
             QueueMessage.NeoResponseMessage responseMsg = null;
 
@@ -75,7 +75,7 @@ namespace MideVio.Neo.AbortRequestProcessor
             Neo.QueueMessage.NeoAbortInfoMessage abortMsgBody = (Neo.QueueMessage.NeoAbortInfoMessage)abortRequest.Body;
 
             // Set once an outcome is fixed; each later step runs only while it is still false.
-            bool abOp = false;
+            bool hasOutcome = false;
 
             //Request kuyruğunda abort edilecek mesaj aranır.
             try
@@ -89,13 +89,13 @@ namespace MideVio.Neo.AbortRequestProcessor
                 if (requestMsg != null)
                 {
                     // Removal uses the same Id as the peek. If the message is gone by now this
-                    // throws before abOp is set, so the process queue is still checked.
+                    // throws before hasOutcome is set, so the process queue is still checked.
                     requestMsgQueue.ReceiveById(abortRequest.CorrelationId);
 
                     //Cevap için hazırla
                     responseMsg = CreateResponseMessage(abortMsgBody, Neo.QueueMessage.ResponseType.AbortMessageFindReceived, 
                         SharedLibrary.StringResources.NeoAbortRequestProcessor_AbortProcessor_ReqMsgFindReceived);
-                    abOp = true;
+                    hasOutcome = true;
 
                     requestMsgQueue.Close();
 
@@ -108,7 +108,7 @@ namespace MideVio.Neo.AbortRequestProcessor
             {
                 //Message not found
                 if (ex is MessageQueueException && ((MessageQueueException)ex).MessageQueueErrorCode == MessageQueueErrorCode.IOTimeout)
-                    abOp = false;
+                    hasOutcome = false;
             }
             finally
             {
@@ -117,28 +117,28 @@ namespace MideVio.Neo.AbortRequestProcessor
                 requestMsg = null;
             }
 
-            // Reached with abOp still false after any failure in the request lookup, timeouts and
+            // Reached with hasOutcome still false after any failure in the request lookup, timeouts and
             // other errors alike.
-            if (!abOp)
+            if (!hasOutcome)
             {
                 //Process kuyruğunda abort edilecek mesaj aranır.
                 try
                 {
-                    abortMsgQueue = new MessageQueue(processQueuePath);
-                    abortMsgQueue.MessageReadPropertyFilter.CorrelationId = true;
+                    processMsgQueue = new MessageQueue(processQueuePath);
+                    processMsgQueue.MessageReadPropertyFilter.CorrelationId = true;
                     // Running jobs are matched by CorrelationId, because their messages carry the
                     // target request's Id as correlation id. This is a peek only, so a running job
                     // is never removed here.
-                    processMsg = abortMsgQueue.PeekByCorrelationId(abortRequest.CorrelationId, new System.TimeSpan(0, 0, 2));
+                    processMsg = processMsgQueue.PeekByCorrelationId(abortRequest.CorrelationId, new System.TimeSpan(0, 0, 2));
 
-                    if (!abOp && processMsg != null)
+                    if (!hasOutcome && processMsg != null)
                     {
                         //Cevap için hazırla
                         responseMsg = CreateResponseMessage(abortMsgBody, Neo.QueueMessage.ResponseType.AbortedMessageNotAborted, 
                             SharedLibrary.StringResources.NeoAbortRequestProcessor_AbortProcessor_AbortMsgNotAborted);
-                        abOp = true;
+                        hasOutcome = true;
 
-                        abortMsgQueue.Close();
+                        processMsgQueue.Close();
 
                         WriteLogMessage(SharedLibrary.StringResources.NeoAbortRequestProcessor_AbortProcessor_AbortMsgNotAborted, 
                             abortRequest.Id, processMsg.CorrelationId, logFilePath, Microsoft.Practices.EnterpriseLibrary.Logging.Severity.Information);
@@ -148,19 +148,19 @@ namespace MideVio.Neo.AbortRequestProcessor
                 {
                     //Message not found
                     if (ex is MessageQueueException && ((MessageQueueException)ex).MessageQueueErrorCode == MessageQueueErrorCode.IOTimeout)
-                        abOp = false;
+                        hasOutcome = false;
                 }
                 finally
                 {
-                    if (abortMsgQueue != null) abortMsgQueue.Close();
-                    abortMsgQueue = null;
+                    if (processMsgQueue != null) processMsgQueue.Close();
+                    processMsgQueue = null;
                     processMsg = null;
                 }
             }
 
             // Neither queue yielded the target, or both lookups failed; either way the reply type
             // is Error.
-            if (!abOp)
+            if (!hasOutcome)
             {
                 //Abort işlemi başarısız.
 
