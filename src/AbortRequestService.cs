@@ -160,7 +160,7 @@ namespace MideVio.Neo.AbortRequestProcessor
         protected override void OnStart(string[] args)
         {
             // The timer is enabled at the end only when both queue paths were read.
-            bool hasQPaths = true;
+            bool hasQueuePaths = true;
 
             //İnfo
             WriteLogMessage(SharedLibrary.StringResources.NeoProcessors_Service_OnStart(this.ServiceName), string.Empty, string.Empty,
@@ -190,7 +190,7 @@ namespace MideVio.Neo.AbortRequestProcessor
             catch (Exception ex)
             {
                 //Response ve abort queue path'leri config dosyasından okunamadı
-                hasQPaths = false;
+                hasQueuePaths = false;
                 string errLogMsg = SharedLibrary.StringResources.NeoInfoRequestProcessor_ProcessController_MissingQueuePathConfigData + " "
                     + SharedLibrary.StringResources.NeoProcessors_Service_WillBeStopped(this.ServiceName) + " " + ex.Message;
 
@@ -201,7 +201,7 @@ namespace MideVio.Neo.AbortRequestProcessor
                 serviceAbortController.Stop();
             }
 
-            timer.Enabled = hasQPaths;
+            timer.Enabled = hasQueuePaths;
 
         }
 
