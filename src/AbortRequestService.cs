@@ -341,19 +341,19 @@ namespace MideVio.Neo.AbortRequestProcessor
         /// <summary>
         ///  Log alanına mesaj yazar
         /// </summary>
-        private void WriteLogMessage(string logMessage, string infoMsgId, string refMsgId, Microsoft.Practices.EnterpriseLibrary.Logging.Severity severity, bool writeToEventLog)
+        private void WriteLogMessage(string logMessage, string abortMsgId, string refMsgId, Microsoft.Practices.EnterpriseLibrary.Logging.Severity severity, bool writeToEventLog)
         {
             // Event log entries are always typed Information whatever the severity; severity only
             // reaches the logging block. Blank Ids are left out of the event text.
             if (writeToEventLog)
                 EventLog.WriteEntry(eventSourceName, string.Format("{0} {1} {2}", logMessage,
-                    (infoMsgId == null || infoMsgId.Trim() == string.Empty) ? string.Empty : System.Environment.NewLine + "InfoMessageId:" + infoMsgId,
+                    (abortMsgId == null || abortMsgId.Trim() == string.Empty) ? string.Empty : System.Environment.NewLine + "InfoMessageId:" + abortMsgId,
                     (refMsgId == null || refMsgId.Trim() == string.Empty) ? string.Empty : System.Environment.NewLine + "RefMessageId:" + refMsgId),
                     System.Diagnostics.EventLogEntryType.Information);
 
 
             // Always sent to the logging block, whether or not an event log entry was made.
-            AbortProcessor.WriteLogMessage(logMessage, infoMsgId, refMsgId, LogFilePath, severity);
+            AbortProcessor.WriteLogMessage(logMessage, abortMsgId, refMsgId, LogFilePath, severity);
         }
 
         #endregion
