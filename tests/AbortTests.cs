@@ -99,10 +99,13 @@ namespace MideVio.Neo.AbortRequestProcessor.Tests
         }
 
         /// <summary>
-        /// Runs the service in an application domain of its own, whose App.config lacks the setting.
+        /// Runs the service in an application domain of its own, whose App.config lacks the setting,
+        /// and with an event log of its own.
         /// </summary>
         private static void RunWithout(string key, Action<TestService> run)
         {
+            string eventLogFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + eventLogFolder);
             XDocument config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
             config.Descendants("add").Single(setting => (string)setting.Attribute("key") == key).Remove();
             string file = Path.GetTempFileName();
@@ -113,30 +116,27 @@ namespace MideVio.Neo.AbortRequestProcessor.Tests
             finally { AppDomain.Unload(domain); }
         }
 
+        private static void AssertInEventLog(string messageStart)
+        {
+            Assert.Contains(new EventLog("Application").Entries.Cast<EventLogEntry>(), entry => entry.Message.StartsWith(messageStart));
+        }
+
         [Fact]
         public void Missing_timer_interval_falls_back_to_the_default_with_a_warning_in_the_event_log()
         {
-            string eventLogFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + eventLogFolder);
-
             RunWithout("AbortProcessorTimerInterval", service => { service.Start(); service.StopPolling(); });
 
-            Assert.Contains(new EventLog("Application").Entries.Cast<EventLogEntry>(),
-                entry => entry.Message.StartsWith(StringResources.NeoProcessors_Service_InvalidConfigDataTimerInterval("AbortProcessorTimerInterval", "15000")));
+            AssertInEventLog(StringResources.NeoProcessors_Service_InvalidConfigDataTimerInterval("AbortProcessorTimerInterval", "15000"));
         }
 
         [Fact]
         public void Missing_queue_path_is_logged_and_takes_the_stop_branch()
         {
-            string eventLogFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + eventLogFolder);
-
             // The branch stops the service through its ServiceController, which throws when the
             // service is not installed (Windows) or not implemented (Mono).
             RunWithout("AbortQueuePath", service => Assert.ThrowsAny<Exception>(() => service.Start()));
 
-            Assert.Contains(new EventLog("Application").Entries.Cast<EventLogEntry>(),
-                entry => entry.Message.StartsWith(StringResources.NeoInfoRequestProcessor_ProcessController_MissingQueuePathConfigData));
+            AssertInEventLog(StringResources.NeoInfoRequestProcessor_ProcessController_MissingQueuePathConfigData);
         }
 
         [Fact]
